@@ -283,11 +283,11 @@ namespace RememberedWanderers
                 // MAX_SIMULTANEOUS on the way out.
                 if (tick >= data.stayUntilTick)
                 {
-                    TriggerLeave(visitor, map);
-                    // The order matters. TriggerLeave starts an exitMapOnArrival job that
-                    // BlockExit would cancel, so isStaying must be cleared to keep later passes
-                    // from calling BlockExit again.
+                    // The order matters. isStaying is cleared first, or the StartJob prefix would
+                    // swap TriggerLeave's exitMapOnArrival job for a wander job, and later passes
+                    // would call BlockExit again.
                     data.isStaying = false;
+                    TriggerLeave(visitor, map);
                     Messages.Message("RW_StayExpired".Translate(visitor.LabelShort), visitor, MessageTypeDefOf.NeutralEvent, false);
                     continue;
                 }
@@ -545,8 +545,6 @@ namespace RememberedWanderers
                 ApplyEnhancedSkills(pawn, data);
                 RestoreTraits(pawn, data);
                 RestoreAppearance(pawn, data);
-                ApplyPermanentWounds(pawn, data);
-                ApplyReturnInjury(pawn, data);
 
                 // Generated weapons and apparel are removed, so the only gear is what
                 // EnsureWeapon, ApplyWeaponUpgrade and ApplyArmorUpgrade hand out.
@@ -558,14 +556,16 @@ namespace RememberedWanderers
                     foreach (var a in worn) pawn.apparel.Remove(a);
                 }
 
-                // Every hediff except blood loss is removed here, after the two injury steps above
-                // have already run.
+                // Every hediff except blood loss is removed here, before the two injury steps below
+                // run, so the wounds they give are kept.
                 var allHediffs = pawn.health.hediffSet.hediffs.ToList();
                 foreach (var h in allHediffs)
                 {
                     if (h.def == HediffDefOf.BloodLoss) continue;
                     pawn.health.RemoveHediff(h);
                 }
+                ApplyPermanentWounds(pawn, data);
+                ApplyReturnInjury(pawn, data);
 
                 // The pawn is spawned at an edge cell before the mental state is started and
                 // before BlockExit and the hediff are applied.
