@@ -23,8 +23,7 @@ namespace Verse
 
     public abstract class Mod
     {
-        public ModContentPack Content { get; }
-        protected Mod(ModContentPack content) { Content = content; }
+        protected Mod(ModContentPack content) { }
     }
 
     public static class Translator

@@ -23,7 +23,6 @@ namespace Verse
         public int stackCount = 1;
         public IntVec3 Position;
         public Map Map { get; internal set; }
-        public bool Destroyed { get; private set; }
         public bool Spawned => Map != null;
         public virtual string LabelShort => def.label;
 
@@ -34,11 +33,7 @@ namespace Verse
             Map = null;
         }
 
-        public void Destroy(DestroyMode mode = DestroyMode.Vanish)
-        {
-            DeSpawn();
-            Destroyed = true;
-        }
+        public void Destroy(DestroyMode mode = DestroyMode.Vanish) => DeSpawn();
     }
 
     public class ThingComp
@@ -112,7 +107,6 @@ namespace Verse
         public Pawn pawn;
         public BodyPartRecord Part;
         public float Severity;
-        public HediffStage CurStage => def.stages?.LastOrDefault(s => Severity >= s.minSeverity);
     }
 
     public static class HediffMaker
@@ -171,7 +165,6 @@ namespace Verse
     {
         public long AgeBiologicalTicks { get; set; }
         public long AgeChronologicalTicks { get; set; }
-        public int AgeBiologicalYears => (int)(AgeBiologicalTicks / 3600000L);
     }
 
     public class Pawn_EquipmentTracker

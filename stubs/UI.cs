@@ -128,13 +128,11 @@ namespace Verse
     {
         public string Label { get; }
         public Action action;
-        public MenuOptionPriority Priority { get; }
 
         public FloatMenuOption(string label, Action action, MenuOptionPriority priority = MenuOptionPriority.Default)
         {
             Label = label;
             this.action = action;
-            Priority = priority;
         }
 
         public void Chosen() => action?.Invoke();

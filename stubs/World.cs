@@ -174,7 +174,6 @@ namespace RimWorld
     public class Faction
     {
         public FactionDef def;
-        public string Name => def.label;
         public bool IsPlayer => def.isPlayer;
         public static Faction OfPlayer => Find.FactionManager.OfPlayer;
 
@@ -213,8 +212,7 @@ namespace Verse
 {
     public static class Rand
     {
-        static Random random = new Random();
-        public static int Seed { set => random = new Random(value); }
+        static readonly Random random = new Random();
 
         public static float Value => (float)random.NextDouble();
         public static bool Bool => Value < 0.5f;
@@ -263,27 +261,22 @@ namespace Verse
 
     public class LetterStack
     {
-        public List<string> letters = new List<string>();
-
-        public void ReceiveLetter(string label, string text, LetterDef def, Thing lookTarget = null)
-        {
-            letters.Add(text);
+        public void ReceiveLetter(string label, string text, LetterDef def, Thing lookTarget = null) =>
             GameHost.Report($"Letter ({def.defName}) {label}: {text}");
-        }
     }
 }
 
 namespace Verse.AI
 {
-    public enum LocomotionUrgency { None, Amble, Walk, Jog, Sprint }
-    public enum JobCondition { None, Succeeded, Incompletable, InterruptForced }
+    public enum LocomotionUrgency { Amble, Walk, Sprint }
+    public enum JobCondition { None, Incompletable, InterruptForced }
 
     public class Job
     {
         public JobDef def;
         public IntVec3 targetA;
         public bool exitMapOnArrival;
-        public LocomotionUrgency locomotionUrgency = LocomotionUrgency.Jog;
+        public LocomotionUrgency locomotionUrgency = LocomotionUrgency.Walk;
     }
 
     public static class JobMaker

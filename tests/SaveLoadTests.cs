@@ -40,9 +40,9 @@ namespace RememberedWanderers.Tests
             Pawn ann = Summon(loaded[0]);
             Assert.Equal("★", GameHost.Draw(Toggle(ann))[0]);
             Clear(ann);
-            loaded[1].nextVisitTick = Find.TickManager.TicksGame;
+            loaded.Last().nextVisitTick = Find.TickManager.TicksGame;
             GameHost.Tick(60000);
-            Assert.True(loaded[1].isCurrentlyVisiting);
+            Assert.True(loaded.Last().isCurrentlyVisiting);
         }
 
         [Fact]
