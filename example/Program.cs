@@ -31,6 +31,7 @@ namespace RememberedWanderers.Example
                     if (!Execute(args, output)) output.WriteLine("Unknown command: " + line);
                 }
                 catch (ArgumentException e) { output.WriteLine(e.Message); }
+                catch (IOException e) { output.WriteLine(e.Message); }
                 catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
                 {
                     output.WriteLine("Wrong arguments: " + line);
