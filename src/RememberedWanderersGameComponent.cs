@@ -711,13 +711,13 @@ namespace RememberedWanderers
             TechLevel.Neolithic, TechLevel.Industrial, TechLevel.Spacer, TechLevel.Archotech
         };
         /// <summary>
-        /// Returns the next entry in WeaponTierOrder, for example Industrial to Spacer. Archotech,
-        /// and any level not in the array, is returned unchanged.
+        /// Returns the first entry in WeaponTierOrder above the current level, for example
+        /// Industrial to Spacer, or Medieval to Industrial. Archotech is returned unchanged.
         /// </summary>
         private TechLevel GetNextWeaponTier(TechLevel current)
         {
-            for (int i = 0; i < WeaponTierOrder.Length - 1; i++)
-                if (WeaponTierOrder[i] == current) return WeaponTierOrder[i + 1];
+            for (int i = 0; i < WeaponTierOrder.Length; i++)
+                if (WeaponTierOrder[i] > current) return WeaponTierOrder[i];
             return current;
         }
         /// <summary>
@@ -736,11 +736,12 @@ namespace RememberedWanderers
             if (pawn.equipment?.Primary != null) return;
 
             // ---- Initial weapon (equipment default settings)----
-            if (data.weaponTechLevelInt == 0)
+            if (data.weaponTechLevelInt == 0 || data.weaponQualityInt == 0)
             {
-                // A value of 0 means the record has no weapon tier yet. Weapon type follows the
-                // higher skill, and ties go to ranged, so melee 8 and shooting 8 gives a ranged
-                // weapon.
+                // A tier of 0 means the record has no weapon tier yet, and a quality of 0 that no
+                // weapon was issued yet (remembering sets the tier of a held weapon, but no
+                // quality). Weapon type follows the higher skill, and ties go to ranged, so
+                // melee 8 and shooting 8 gives a ranged weapon.
                 int meleeSkill = pawn.skills?.GetSkill(SkillDefOf.Melee)?.Level ?? 0;
                 int shootingSkill = pawn.skills?.GetSkill(SkillDefOf.Shooting)?.Level ?? 0;
                 data.weaponIsRanged = shootingSkill >= meleeSkill;
@@ -1185,7 +1186,7 @@ namespace RememberedWanderers
                         fixedBiologicalAge: childAge,
                         fixedChronologicalAge: TicksToYears(cd.ageChronologicalTicks + elapsed),
                         fixedGender: cd.gender,
-                        developmentalStages: DevelopmentalStage.Adult
+                        developmentalStages: DevelopmentalStage.Child | DevelopmentalStage.Adult
                     ));
                     child.Name = new NameTriple(cd.firstName, cd.nickName, cd.lastName);
                     child.ageTracker.AgeBiologicalTicks = childBio;

@@ -36,7 +36,7 @@ namespace Verse
     }
 
     public enum Gender { None, Male, Female }
-    public enum DevelopmentalStage { None, Baby, Child, Adult }
+    [Flags] public enum DevelopmentalStage { None = 0, Baby = 1, Child = 2, Adult = 4 }
     public enum ThingCategory { None, Pawn, Item }
     public enum EquipmentType { None, Primary }
 

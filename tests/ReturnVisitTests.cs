@@ -88,7 +88,7 @@ namespace RememberedWanderers.Tests
         }
 
         [Fact]
-        public void FirstWeaponIsNeolithicPoorByTheStrongerSkill()
+        public void FirstWeaponIsPoorAtTheRememberedTierByTheStrongerSkill()
         {
             RememberedPawnData data = Remembered("Ann");
             data.weaponTechLevelInt = data.rememberedWeaponTechInt = 0;
@@ -97,6 +97,12 @@ namespace RememberedWanderers.Tests
             Assert.Equal((ranged, (int)TechLevel.Neolithic, (int)QualityCategory.Poor),
                 (data.weaponIsRanged, data.weaponTechLevelInt, data.weaponQualityInt));
             Assert.Equal(ranged, pawn.equipment.Primary.def.IsRangedWeapon);
+
+            RememberedPawnData held = Remembered("Bea");
+            pawn = Summon(held);
+            ranged = pawn.skills.GetSkill(SkillDefOf.Shooting).Level >= pawn.skills.GetSkill(SkillDefOf.Melee).Level;
+            Assert.Equal((ranged, held.rememberedWeaponTechInt, (int)QualityCategory.Poor),
+                (held.weaponIsRanged, held.weaponTechLevelInt, held.weaponQualityInt));
         }
 
         [Fact]
@@ -127,6 +133,14 @@ namespace RememberedWanderers.Tests
                 else seen.Add("none");
             }
             Assert.Equal(3, seen.Count);
+
+            do
+            {
+                Armed(data, TechLevel.Medieval, false).visitCount = 2;
+                data.weaponUpgradeCheckedAtVisit = 0;
+                WeaponOf(data);
+            } while (data.weaponQualityInt != (int)QualityCategory.Poor);
+            Assert.Equal((int)TechLevel.Industrial, data.weaponTechLevelInt);
 
             Armed(data, TechLevel.Archotech, false).weaponQualityInt = (int)QualityCategory.Legendary;
             data.visitCount = 4;
