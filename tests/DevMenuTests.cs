@@ -43,6 +43,7 @@ namespace RememberedWanderers.Tests
             Assert.Null(Find.WindowStack.Windows.OfType<FloatMenu>().Last().options[1].action);
 
             RememberedPawnData ann = Remembered("Ann"), loner = Remembered("Loner", faction: null);
+            ann.children.Clear();
             ann.children.AddRange(new[] { new ChildData(), new ChildData() });
             loner.visitCount = 2;
             loner.isCurrentlyVisiting = true;

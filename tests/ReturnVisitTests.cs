@@ -40,7 +40,7 @@ namespace RememberedWanderers.Tests
         [Fact]
         public void AtMostTwoRecordsVisitAtOnce()
         {
-            var records = new[] { "Ann", "Bea", "Cid" }.Select(n => Remembered(n)).ToList();
+            var records = new[] { "Ann", "Bee", "Cid" }.Select(n => Remembered(n)).ToList();
             records.ForEach(d => d.nextVisitTick = 0);
             GameHost.Tick(60000);
             Assert.Equal(2, records.Count(d => d.isCurrentlyVisiting));
@@ -98,7 +98,7 @@ namespace RememberedWanderers.Tests
                 (data.weaponIsRanged, data.weaponTechLevelInt, data.weaponQualityInt));
             Assert.Equal(ranged, pawn.equipment.Primary.def.IsRangedWeapon);
 
-            RememberedPawnData held = Remembered("Bea");
+            RememberedPawnData held = Remembered("Bee");
             pawn = Summon(held);
             ranged = pawn.skills.GetSkill(SkillDefOf.Shooting).Level >= pawn.skills.GetSkill(SkillDefOf.Melee).Level;
             Assert.Equal((ranged, held.rememberedWeaponTechInt, (int)QualityCategory.Poor),
