@@ -213,9 +213,9 @@ namespace RememberedWanderers
             Hediff existing = pawn.health.hediffSet.GetFirstHediffOfDef(def);
             // An existing hediff is reused and reset to 0.1, so repeated calls never stack. A pawn
             // previously raised to the flee level drops back.
-            if (existing != null) { existing.Severity = 0.1f; return; }
+            if (existing != null) { existing.Severity = PRESENCE_NORMAL_SEV; return; }
             Hediff newHediff = HediffMaker.MakeHediff(def, pawn);
-            newHediff.Severity = 0.1f;
+            newHediff.Severity = PRESENCE_NORMAL_SEV;
             pawn.health.AddHediff(newHediff);
         }
 
@@ -234,7 +234,7 @@ namespace RememberedWanderers
                 hediff = HediffMaker.MakeHediff(def, pawn);
                 pawn.health.AddHediff(hediff);
             }
-            hediff.Severity = 0.45f;
+            hediff.Severity = PRESENCE_FLEE_SEV;
         }
 
         // -------------------------------------------------------
@@ -373,7 +373,7 @@ namespace RememberedWanderers
                 // for healthier pawns.
                 float hpPercent = pawn.health.summaryHealth.SummaryHealthPercent;
                 if (hpPercent <= FLEE_HP_THRESHOLD) shouldFlee = true;
-                else if (CountNearbyEnemies(pawn, map) >= 4) shouldFlee = true;
+                else if (CountNearbyEnemies(pawn, map) >= FLEE_ENEMY_THRESHOLD) shouldFlee = true;
 
                 if (shouldFlee)
                 {
@@ -417,7 +417,7 @@ namespace RememberedWanderers
             {
                 if (other == pawn || other.Dead || other.Downed) continue;
                 if (!GenHostility.HostileTo(other, pawn)) continue;
-                if (pawn.Position.DistanceTo(other.Position) <= 15f) count++;
+                if (pawn.Position.DistanceTo(other.Position) <= FLEE_SCAN_RADIUS) count++;
             }
             return count;
         }
@@ -702,7 +702,7 @@ namespace RememberedWanderers
             if (!data.hasMajorInjury && Rand.Chance(MAJOR_INJURY_CHANCE))
             {
                 data.hasMajorInjury = true;
-                data.weaponDegradation = Rand.Range(WEAPON_TIER_UP_CHANCE, 0.75f);
+                data.weaponDegradation = Rand.Range(0.40f, 0.75f);
             }
         }
 
@@ -1446,7 +1446,7 @@ namespace RememberedWanderers
             // Picks 1 to 5 visits per year and spaces the next visit by a year divided by that
             // count, plus or minus 20%. For example, 4 gives a 900,000-tick base with 180,000
             // variance, so the next visit falls 720,000 to 1,080,000 ticks later.
-            int visitsPerYear = Rand.RangeInclusive(1, 5);
+            int visitsPerYear = Rand.RangeInclusive(MIN_VISITS, MAX_VISITS);
             long baseInterval = TICKS_PER_YEAR / visitsPerYear;
             long variance = (long)(baseInterval * 0.2f);
             data.nextVisitTick = currentTick + baseInterval + (long)Rand.Range(-variance, variance);
