@@ -759,10 +759,9 @@ namespace RememberedWanderers
             if (data.rememberedWeaponTechInt > 0 && data.weaponTechLevelInt < data.rememberedWeaponTechInt)
                 data.weaponTechLevelInt = data.rememberedWeaponTechInt;
 
-            // Tech levels and quality categories are stored as ints and cast back through byte to
-            // the enums.
-            TechLevel tech    = (TechLevel)(byte)data.weaponTechLevelInt;
-            QualityCategory q = (QualityCategory)(byte)data.weaponQualityInt;
+            // Tech levels and quality categories are stored as ints and cast back to the enums.
+            TechLevel tech    = (TechLevel)data.weaponTechLevelInt;
+            QualityCategory q = (QualityCategory)data.weaponQualityInt;
 
             // Kind weapon tags are tried first. If they give nothing, any weapon of matching type
             // and tier is used.
@@ -799,8 +798,8 @@ namespace RememberedWanderers
             if (data.visitCount - data.weaponUpgradeCheckedAtVisit < 2) return;
             data.weaponUpgradeCheckedAtVisit = data.visitCount;
 
-            TechLevel currentTier = (TechLevel)(byte)data.weaponTechLevelInt;
-            QualityCategory currentQ = (QualityCategory)(byte)data.weaponQualityInt;
+            TechLevel currentTier = (TechLevel)data.weaponTechLevelInt;
+            QualityCategory currentQ = (QualityCategory)data.weaponQualityInt;
             bool upgradedTier = false;
             bool upgradedQuality = false;
 
@@ -816,17 +815,17 @@ namespace RememberedWanderers
 
                 TechLevel nextTier = GetNextWeaponTier(currentTier);
                 // A new tier restarts at Poor quality.
-                data.weaponTechLevelInt = (byte)nextTier;
+                data.weaponTechLevelInt = (int)nextTier;
                 data.weaponQualityInt = (int)QualityCategory.Poor; // Poor quality in new tier
                 currentTier = nextTier;
                 currentQ = QualityCategory.Poor;
                 upgradedTier = true;
             }
-            else if ((int)currentQ < (int)QualityCategory.Legendary && Rand.Chance(WEAPON_UPGRADE_CHANCE))
+            else if (currentQ < QualityCategory.Legendary && Rand.Chance(WEAPON_UPGRADE_CHANCE))
             {
                 // Quality climbs one step per success, for example Poor to Normal, and stops once
                 // Legendary is reached.
-                currentQ = (QualityCategory)(byte)((int)currentQ + 1);
+                currentQ = currentQ + 1;
                 data.weaponQualityInt = (int)currentQ;
                 upgradedQuality = true;
             }
@@ -909,7 +908,7 @@ namespace RememberedWanderers
             if (exact != null) return exact;
 
             // Step 2: Lower tech only
-            return tagged.Where(d => (byte)d.techLevel < (byte)tech)
+            return tagged.Where(d => d.techLevel < tech)
                          .OrderByDescending(d => d.BaseMarketValue)
                          .FirstOrDefault();
         }
@@ -940,7 +939,7 @@ namespace RememberedWanderers
                         && d.IsWeapon && d.category == ThingCategory.Item
                         && d.BaseMarketValue > 5f && !d.IsIngestible
                         && d.IsRangedWeapon == ranged
-                        && (byte)d.techLevel <= (byte)tech)
+                        && d.techLevel <= tech)
                     .OrderByDescending(d => d.BaseMarketValue)
                     .ToList();
 
@@ -983,7 +982,7 @@ namespace RememberedWanderers
 
             // Remove undertech apparel and retry
             var toRemove = pawn.apparel.WornApparel
-                .Where(a => (byte)a.def.techLevel < data.apparelTechLevelInt).ToList();
+                .Where(a => (int)a.def.techLevel < data.apparelTechLevelInt).ToList();
             // Worn pieces below the floor are taken off. The second generation pass below runs
             // only if something was removed.
             foreach (var a in toRemove) pawn.apparel.Remove(a);
@@ -1016,9 +1015,9 @@ namespace RememberedWanderers
                     CompQuality cq = a.TryGetComp<CompQuality>();
                     if (cq == null) continue;
                     QualityCategory cur = cq.Quality;
-                    if ((int)cur >= (int)QualityCategory.Normal && (int)cur < (int)QualityCategory.Legendary)
+                    if (cur >= QualityCategory.Normal && cur < QualityCategory.Legendary)
                     {
-                        cq.SetQuality((QualityCategory)(byte)((int)cur + 1), ArtGenerationContext.Colony);
+                        cq.SetQuality(cur + 1, ArtGenerationContext.Colony);
                         upgraded = true;
                     }
                 }
@@ -1559,7 +1558,7 @@ namespace RememberedWanderers
             {
                 // The equipped weapon's tech level sets both the floor and the starting tier.
                 // Without a weapon both stay 0 and EnsureWeapon picks the start later.
-                int wTech = (byte)pawn.equipment.Primary.def.techLevel;
+                int wTech = (int)pawn.equipment.Primary.def.techLevel;
                 data.rememberedWeaponTechInt = wTech;
                 data.weaponTechLevelInt = wTech;
             }
@@ -1568,7 +1567,7 @@ namespace RememberedWanderers
             {
                 // The highest tech level among worn apparel sets both the apparel floor and the
                 // current apparel tier.
-                int aTech = pawn.apparel.WornApparel.Max(a => (byte)a.def.techLevel);
+                int aTech = pawn.apparel.WornApparel.Max(a => (int)a.def.techLevel);
                 data.rememberedApparelTechInt = aTech;
                 data.apparelTechLevelInt = aTech;
             }
