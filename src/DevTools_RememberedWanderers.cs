@@ -41,16 +41,13 @@ namespace RememberedWanderers
             {
                 foreach (var data in pawns)
                 {
-                    // Each lambda binds to this per-iteration local, so every option summons its
-                    // own record.
-                    var captured = data;
                     // With a null list, children?.Count is null and null > 0 is false, so the
                     // suffix is empty. With three children, the suffix shows a count of 3.
-                    string childLabel = captured.children?.Count > 0
-                        ? $" / 자녀 {captured.children.Count}명"
+                    string childLabel = data.children?.Count > 0
+                        ? $" / 자녀 {data.children.Count}명"
                         : "";
-                    string partnerLabel = captured.hasPartner
-                        ? " / 연인: " + captured.partnerFirstName
+                    string partnerLabel = data.hasPartner
+                        ? " / 연인: " + data.partnerFirstName
                         : "";
                     // A pawn on the map shows a visiting marker in place of its count. Otherwise a
                     // record with visitCount 2 shows a visit count of 2.
@@ -58,9 +55,11 @@ namespace RememberedWanderers
                         + (data.isCurrentlyVisiting ? " (방문 중)" : $" (방문 {data.visitCount}회)")
                         + partnerLabel + childLabel;
 
+                    // The foreach variable is fresh on each pass, so every option summons its own
+                    // record.
                     options.Add(new FloatMenuOption(label, () =>
                     {
-                        comp.DevForceSpawn(captured);
+                        comp.DevForceSpawn(data);
                     }, MenuOptionPriority.Default));
                 }
             }

@@ -49,15 +49,15 @@ namespace RememberedWanderers
             if (data.isFleeing) return true;
             if (!data.isStaying) return true;
 
-            IntVec3 fleeDest = ___pawn.Position;
+            IntVec3 wanderDest = ___pawn.Position;
             // The out argument replaces the starting position. The map-edge entry cell is tried
             // only when no spot just outside the colony is found.
-            if (!RCellFinder.TryFindRandomSpotJustOutsideColony(___pawn, out fleeDest))
-                RCellFinder.TryFindRandomPawnEntryCell(out fleeDest, ___pawn.Map, 0.5f);
+            if (!RCellFinder.TryFindRandomSpotJustOutsideColony(___pawn, out wanderDest))
+                RCellFinder.TryFindRandomPawnEntryCell(out wanderDest, ___pawn.Map, 0.5f);
 
             // newJob is passed by ref, so the original StartJob, which still runs because of the
             // true return, starts this wander job instead.
-            newJob = JobMaker.MakeJob(JobDefOf.GotoWander, fleeDest);
+            newJob = JobMaker.MakeJob(JobDefOf.GotoWander, wanderDest);
             newJob.locomotionUrgency = LocomotionUrgency.Amble;
             newJob.exitMapOnArrival = false;
             Log.Message("[RW] " + ___pawn.LabelShort + ": ExitMap Job을 배회 Job으로 교체");

@@ -528,7 +528,7 @@ namespace RememberedWanderers
                     faction: null,
                     context: PawnGenerationContext.NonPlayer,
                     fixedGender: data.gender,
-                    developmentalStages: Verse.DevelopmentalStage.Adult
+                    developmentalStages: DevelopmentalStage.Adult
                 );
 
                 Pawn pawn = PawnGenerator.GeneratePawn(request);
@@ -747,11 +747,11 @@ namespace RememberedWanderers
                 data.weaponIsRanged = shootingSkill >= meleeSkill;
 
                 // ◆ Remembered weapon tech level, otherwise Neolithic
-                int meleeBaseTech = data.rememberedWeaponTechInt > 0
+                int baseTech = data.rememberedWeaponTechInt > 0
                     ? data.rememberedWeaponTechInt : (int)TechLevel.Neolithic;
                 // The tier starts at the remembered weapon tech level, or Neolithic if none was
                 // stored, with Poor quality.
-                data.weaponTechLevelInt = meleeBaseTech;
+                data.weaponTechLevelInt = baseTech;
                 data.weaponQualityInt   = (int)QualityCategory.Poor; // Poor base
             }
 
@@ -807,11 +807,11 @@ namespace RememberedWanderers
             if (!IsMaxWeaponTier(currentTier) && Rand.Chance(WEAPON_TIER_UP_CHANCE))
             {
                 // ◆ Re-evaluate melee/ranged on tier change
-                int ms = pawn.skills?.GetSkill(SkillDefOf.Melee)?.Level ?? 0;
-                int ss = pawn.skills?.GetSkill(SkillDefOf.Shooting)?.Level ?? 0;
+                int meleeSkill = pawn.skills?.GetSkill(SkillDefOf.Melee)?.Level ?? 0;
+                int shootingSkill = pawn.skills?.GetSkill(SkillDefOf.Shooting)?.Level ?? 0;
                 // Melee or ranged is chosen again from current skills, so a tier change can also
                 // switch weapon type.
-                data.weaponIsRanged = ss >= ms;
+                data.weaponIsRanged = shootingSkill >= meleeSkill;
 
                 TechLevel nextTier = GetNextWeaponTier(currentTier);
                 // A new tier restarts at Poor quality.
@@ -969,7 +969,7 @@ namespace RememberedWanderers
                     faction: null,
                     context: PawnGenerationContext.NonPlayer,
                     fixedGender: data.gender,
-                    developmentalStages: Verse.DevelopmentalStage.Adult
+                    developmentalStages: DevelopmentalStage.Adult
                 ));
             }
             catch (Exception ex) { Log.Warning($"[RW] 갑옷 생성 오류: {ex.Message}"); }
@@ -997,7 +997,7 @@ namespace RememberedWanderers
                         faction: null,
                         context: PawnGenerationContext.NonPlayer,
                         fixedGender: data.gender,
-                        developmentalStages: Verse.DevelopmentalStage.Adult
+                        developmentalStages: DevelopmentalStage.Adult
                     ));
                 }
                 catch (Exception ex) { Log.Warning($"[RW] 갑옷 재생성 오류: {ex.Message}"); }
@@ -1144,7 +1144,7 @@ namespace RememberedWanderers
                 Pawn partner = PawnGenerator.GeneratePawn(new PawnGenerationRequest(
                     pk, faction: null, context: PawnGenerationContext.NonPlayer,
                     fixedGender: data.partnerGender,
-                    developmentalStages: Verse.DevelopmentalStage.Adult
+                    developmentalStages: DevelopmentalStage.Adult
                 ));
                 partner.Name = new NameTriple(data.partnerFirstName, data.partnerNickName, data.partnerLastName);
                 long elapsed = Find.TickManager.TicksGame - data.rememberedAtTick;
