@@ -634,9 +634,9 @@ namespace RememberedWanderers
 
                 // Friendly visitors get a positive letter and hostile ones a big-threat letter,
                 // both targeting the main pawn.
-                string msgKey = data.isFriendly ? "RW_VisitorArrivedStaying" : "RW_HostileArrived";
-                LetterDef msgDef = data.isFriendly ? LetterDefOf.PositiveEvent : LetterDefOf.ThreatBig;
-                Find.LetterStack.ReceiveLetter(pawn.LabelShort, msgKey.Translate(pawn.LabelShort, data.visitCount), msgDef, pawn);
+                string letterKey = data.isFriendly ? "RW_VisitorArrivedStaying" : "RW_HostileArrived";
+                LetterDef letterDef = data.isFriendly ? LetterDefOf.PositiveEvent : LetterDefOf.ThreatBig;
+                Find.LetterStack.ReceiveLetter(pawn.LabelShort, letterKey.Translate(pawn.LabelShort, data.visitCount), letterDef, pawn);
             }
             catch (Exception e)
             {
